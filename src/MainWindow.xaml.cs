@@ -1,19 +1,159 @@
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Collections.Concurrent;
 using PrileRo.Services;
 using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
+using PrileRo.Models;
 
 namespace PrileRo
 {
+    /// <summary>
+    /// Signs in to the provider, lists the live categories and channels and plays one through
+    /// libVLC, with the admin notices and the promo banner beside them.
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        private readonly ProfileService profile = new();
+        private readonly TelemetryService telemetry = new();
+        private readonly WebLogoService tvLogos = new();
+        private readonly TeamLogoService teamLogos = new();
+        private readonly ImageService images = new();
+        private readonly AssetPreloadService preload;
+        private readonly SportsArtworkService artwork = new();
+        private readonly NotificationService notices = new();
+        private readonly PromoPushService promos = new();
+        private readonly LibVLC libVLC;
+        private readonly MediaPlayer player;
+        private readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
+        private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(15) };
+        private List<StreamItem> streams = new();
+        private HashSet<string> sportsIds = new();
+        private string server = "", user = "", password = "";
+        private StreamItem? current;
+        private DateTime lastTick = DateTime.UtcNow;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            preload = new AssetPreloadService(tvLogos, teamLogos, images);
+            // The video shows in libVLC's own output window.
+            Core.Initialize();
+            libVLC = new LibVLC();
+            player = new MediaPlayer(libVLC);
+            player.EncounteredError += (_, _) => telemetry.Error("playback", current?.Name ?? "");
+            timer.Tick += (_, _) => { var now = DateTime.UtcNow; profile.Pulse(); telemetry.Heartbeat(current, (int)(now - lastTick).TotalSeconds); lastTick = now; };
+            timer.Start();
+            Loaded += OnLoaded;
+            Closed += OnClosed;
+        }
+
+        private async void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            NoticeList.ItemsSource = (await notices.LoadAsync()).Select(n => n.title + "\n" + n.body).ToList();
+            try
+            {
+                var promo = await promos.GetActiveAsync();
+                if (promo == null) return;
+                PromoTitle.Text = promo.Title;
+                PromoMessage.Text = promo.Message;
+                PromoLogo.Source = await images.GetAsync(promo.Logo);
+                PromoPanel.Visibility = Visibility.Visible;
+                PromoPanel.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(400)));
+                await Task.Delay(promo.DurationMs);
+                PromoPanel.Visibility = Visibility.Collapsed;
+            }
+            catch (Exception ex) { telemetry.Error("promo", ex.Message); App.LogException("Promo", ex); }
+        }
+
+        private async void OnLogin(object sender, RoutedEventArgs e)
+        {
+            server = ServerBox.Text.Trim().TrimEnd('/'); user = UserBox.Text.Trim(); password = PasswordBox.Password;
+            if (server.Length == 0 || user.Length == 0) { StatusText.Text = "Serveur et identifiant requis."; return; }
+            try
+            {
+                StatusText.Text = "Connexion…";
+                var api = server + "/player_api.php?username=" + Uri.EscapeDataString(user) + "&password=" + Uri.EscapeDataString(password);
+                var auth = await http.GetFromJsonAsync<AuthEnvelope>(api);
+                if (auth?.UserInfo == null) { StatusText.Text = "Identifiants refusés."; return; }
+                telemetry.SetUser(user);
+                var categories = await http.GetFromJsonAsync<List<Category>>(api + "&action=get_live_categories") ?? new();
+                streams = await http.GetFromJsonAsync<List<StreamItem>>(api + "&action=get_live_streams") ?? new();
+                foreach (var x in streams) { x.Kind = "live"; x.CategoryName = categories.FirstOrDefault(c => c.Id == x.CategoryId)?.Name; }
+                sportsIds = categories.Where(c => c.Name.Contains("SPORT", StringComparison.OrdinalIgnoreCase)).Select(c => c.Id).ToHashSet();
+                CategoryList.Items.Clear();
+                AddCategory("Les plus regardés", () => profile.MostWatched(streams));
+                AddCategory("Récents", () => profile.Recent(streams));
+                foreach (var c in categories) AddCategory(CategoryFlags.Label(c.Name), () => profile.Rank(streams.Where(x => x.CategoryId == c.Id)));
+                var favorite = profile.FavoriteCategory("live");
+                if (categories.Count > 0) CategoryList.SelectedIndex = 2 + Math.Max(0, categories.FindIndex(c => c.Id == favorite));
+                StatusText.Text = streams.Count + " chaînes";
+                await preload.PreloadAsync(streams, sportsIds, (done, total, _) => Dispatcher.InvokeAsync(() => StatusText.Text = "Logos " + done + "/" + total));
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = ex.Message;
+                telemetry.Error("login", ex.Message);
+                App.LogException("Login", ex);
+            }
+        }
+
+        private void AddCategory(string label, Func<IEnumerable<StreamItem>> items) => CategoryList.Items.Add(new ListBoxItem { Content = label, Tag = items });
+
+        private void OnCategorySelected(object sender, SelectionChangedEventArgs e)
+        {
+            StreamList.Items.Clear();
+            if (CategoryList.SelectedItem is not ListBoxItem { Tag: Func<IEnumerable<StreamItem>> items }) return;
+            foreach (var x in items())
+            {
+                var logo = new Image { Width = 48, Height = 32, Margin = new Thickness(0, 0, 8, 0) };
+                var row = new StackPanel { Orientation = Orientation.Horizontal };
+                row.Children.Add(logo);
+                row.Children.Add(new TextBlock { Text = x.Name, VerticalAlignment = VerticalAlignment.Center });
+                StreamList.Items.Add(new ListBoxItem { Content = row, Tag = x });
+                _ = ShowLogoAsync(x, logo);
+            }
+        }
+
+        private async Task ShowLogoAsync(StreamItem x, Image target)
+        {
+            var url = sportsIds.Contains(x.CategoryId ?? "") ? await artwork.FindEventArtworkAsync(x.Name) : await tvLogos.FindAsync(x.Name, x.CategoryName);
+            target.Source = await images.GetAsync(string.IsNullOrWhiteSpace(url) ? x.Image : url, 220);
+        }
+
+        private void OnStreamActivated(object sender, MouseButtonEventArgs e) => Play();
+
+        private void OnStreamKey(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) Play(); }
+
+        private void Play()
+        {
+            if (StreamList.SelectedItem is not ListBoxItem { Tag: StreamItem x }) return;
+            using var media = new Media(libVLC, new Uri($"{server}/live/{user}/{password}/{x.StreamId}.ts"));
+            player.Play(media);
+            current = x;
+            profile.StartWatching(x);
+            telemetry.Playback(x);
+        }
+
+        private void OnClosed(object? sender, EventArgs e)
+        {
+            timer.Stop();
+            profile.StopWatching();
+            player.Stop();
+            player.Dispose();
+            libVLC.Dispose();
+        }
+    }
+
     /// <summary>
     /// Maps a category name to a label with a flag emoji in front, using substring tests on a
     /// normalised copy of the name.

@@ -44,3 +44,24 @@ public class EpgEnvelope
 {
     [JsonPropertyName("epg_listings")] public List<EpgItem> Listings { get; set; } = new();
 }
+
+/// <summary>
+/// One entry of the provider's live stream list; Kind and CategoryName are set by the window after
+/// loading.
+/// </summary>
+public class StreamItem
+{
+    [JsonPropertyName("stream_id")] public int StreamId { get; set; }
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("stream_icon")] public string Image { get; set; } = "";
+    [JsonPropertyName("category_id")] public string? CategoryId { get; set; }
+    [JsonPropertyName("series_id")] public int SeriesId { get; set; }
+    [JsonIgnore] public string Kind { get; set; } = "";
+    [JsonIgnore] public string? CategoryName { get; set; }
+}
+
+public class UserInfo { }
+
+public class Episode { }
+
+public class EpgItem { }
