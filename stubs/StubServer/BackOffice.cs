@@ -32,7 +32,7 @@ public sealed partial class StubServer
         Notices = new JsonObject { ["ok"] = true, ["messages"] = data["notices"]!.DeepClone() }.ToJsonString();
         Update = data["update"]!.DeepClone().AsObject();
         installer = Encoding.UTF8.GetBytes(data["installer"]!.GetValue<string>());
-        promoLogos = data["promoLogos"]!.AsArray().Select(x => x!.GetValue<string>()).ToHashSet();
+        promoLogos = Strings(data["promoLogos"]);
     }
 
     void AddBackOffice()

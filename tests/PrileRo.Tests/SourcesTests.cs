@@ -19,11 +19,11 @@ public class WebLogoServiceTests(StubFixture fixture) : StubTests(fixture)
     public async Task FindAsync_falls_back_to_wikipedia_then_commons_and_asks_once()
     {
         var logos = new WebLogoService();
-        string?[] Expected = ["https://upload.wikimedia.org/wikipedia/en/echorouk-tv.png", "https://upload.wikimedia.org/wikipedia/commons/ennahar-tv-logo.png", null];
+        string?[] expected = ["https://upload.wikimedia.org/wikipedia/en/echorouk-tv.png", "https://upload.wikimedia.org/wikipedia/commons/ennahar-tv-logo.png", null];
         string[] names = ["Echorouk TV", "Ennahar TV", "Chaîne Fantôme"];
-        foreach (var (name, logo) in names.Zip(Expected)) Assert.Equal(logo, await logos.FindAsync(name, "ALGERIE"));
+        foreach (var (name, logo) in names.Zip(expected)) Assert.Equal(logo, await logos.FindAsync(name, "ALGERIE"));
         var asked = Stub.Requests.Count;
-        foreach (var (name, logo) in names.Zip(Expected)) Assert.Equal(logo, await logos.FindAsync(name, "ALGERIE"));
+        foreach (var (name, logo) in names.Zip(expected)) Assert.Equal(logo, await logos.FindAsync(name, "ALGERIE"));
         Assert.Equal(asked, Stub.Requests.Count);
     }
 }
