@@ -130,10 +130,11 @@ public sealed class PromoPushService
     }
 
     /// <summary>
-    /// Non-integer or out-of-range values, such as 2.5, fall back instead of throwing.
+    /// Non-number, non-integer or out-of-range values, such as "6", null or 2.5, fall back instead
+    /// of throwing.
     /// </summary>
     private static int Number(JsonElement item, string name, int fallback) =>
-        item.TryGetProperty(name, out var value) && value.TryGetInt32(out var n) ? n : fallback;
+        item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var n) ? n : fallback;
 
     private static long Number64(JsonElement item, string name) =>
         item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var n) ? n : 0;

@@ -25,7 +25,8 @@ public class PromoPushServiceTests(StubFixture fixture) : StubTests(fixture)
     [Theory]
     [InlineData("""{"id":"a","title":"Offre","logo":"http://cdn.example/l.png","duration_ms":45000}""", 30000)]
     [InlineData("""{"id":"a","title":"Offre","duration":0}""", 1000)]
-    public async Task A_plain_http_logo_is_dropped_and_the_duration_is_clamped(string document, int duration)
+    [InlineData("""{"id":"a","title":"Offre","duration":"6","duration_ms":null}""", 3000)]
+    public async Task A_plain_http_logo_is_dropped_and_the_duration_is_clamped_or_falls_back(string document, int duration)
     {
         Stub.Promo = document;
         var banner = await new PromoPushService().GetActiveAsync();
