@@ -34,12 +34,14 @@ namespace PrileRo.Services
         }
         public async Task<string?> FindAsync(string rawName, string? category = null){
             string clean=CanonicalChannel(rawName,category); if(clean.Length<2) return null; string country=CountryCode(category,rawName);
-            // Failed lookups are cached as an empty string so they are not retried; the key
-            // carries the country so the same name can resolve differently per country.
+            // Lookups that find nothing are cached as an empty string so they are not retried; one
+            // that hit an error and found nothing is not cached. The key carries the country so the
+            // same name can resolve differently per country.
             string cacheKey=country+"|"+Normalize(rawName); if(resolved.TryGetValue(cacheKey,out var cached)) return cached.Length==0 ? null : cached;
-            string? url=null; try{url=await FindIptvOrg(clean,country);}catch{}
-            if(string.IsNullOrWhiteSpace(url)) try{url=await FindWikipediaLogo(clean,CountryName(country));}catch{}
-            if(string.IsNullOrWhiteSpace(url)) try{url=await FindCommonsLogo(clean,CountryName(country));}catch{}
+            string? url=null; bool failed=false; try{url=await FindIptvOrg(clean,country);}catch{failed=true;}
+            if(string.IsNullOrWhiteSpace(url)) try{url=await FindWikipediaLogo(clean,CountryName(country));}catch{failed=true;}
+            if(string.IsNullOrWhiteSpace(url)) try{url=await FindCommonsLogo(clean,CountryName(country));}catch{failed=true;}
+            if(failed && string.IsNullOrWhiteSpace(url)) return null;
             // The whole cache is rewritten on every new lookup; write errors are swallowed, so a
             // failed save only costs a repeat lookup next session.
             resolved[cacheKey]=url ?? ""; Save(); return url;

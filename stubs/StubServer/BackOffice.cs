@@ -24,9 +24,10 @@ public sealed partial class StubServer
     /// <summary>The telemetry events received, in order, with their app key header.</summary>
     public IReadOnlyList<(string AppKey, JsonNode Body)> Telemetry { get { lock (telemetry) return telemetry.ToList(); } }
 
-    /// <summary>Puts the back office's documents back to those of the data files.</summary>
+    /// <summary>Puts the stub back online and the back office's documents back to those of the data files.</summary>
     public void Reset()
     {
+        Offline = false;
         var data = JsonNode.Parse(Data("backoffice.json"))!;
         Promo = Data("promo.json");
         Notices = new JsonObject { ["ok"] = true, ["messages"] = data["notices"]!.DeepClone() }.ToJsonString();

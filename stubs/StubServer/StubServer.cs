@@ -57,6 +57,8 @@ public sealed partial class StubServer : IDisposable
     /// <summary>The CA without its key, for a trust store.</summary>
     public X509Certificate2 CaCertificate => X509CertificateLoader.LoadCertificate(ca.RawData);
     public IReadOnlyList<Served> Requests { get { lock (served) return served.ToList(); } }
+    /// <summary>While set, every tunnel is closed before it opens, as when the network is down.</summary>
+    public bool Offline { get; set; }
 
     /// <summary>Adds a handler for a host; a host that has one already tries the old one first.</summary>
     public void Add(string host, Func<StubRequest, StubResponse?> handler)
@@ -90,6 +92,7 @@ public sealed partial class StubServer : IDisposable
                 return;
             }
             var host = line[1].Split(':')[0].ToLowerInvariant();
+            if (Offline) return;
             await net.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\n\r\n"));
             using var ssl = new SslStream(net);
             await ssl.AuthenticateAsServerAsync(CertificateFor(host));

@@ -26,6 +26,16 @@ public class WebLogoServiceTests(StubFixture fixture) : StubTests(fixture)
         foreach (var (name, logo) in names.Zip(expected)) Assert.Equal(logo, await logos.FindAsync(name, "ALGERIE"));
         Assert.Equal(asked, Stub.Requests.Count);
     }
+
+    [Fact]
+    public async Task A_lookup_cut_off_by_the_network_is_asked_again()
+    {
+        var logos = new WebLogoService();
+        Stub.Offline = true;
+        Assert.Null(await logos.FindAsync("TF1", "FRANCE"));
+        Stub.Offline = false;
+        Assert.Equal("https://i.imgur.com/tf1.png", await logos.FindAsync("TF1", "FRANCE"));
+    }
 }
 
 public class TeamLogoServiceTests(StubFixture fixture) : StubTests(fixture)
