@@ -76,6 +76,8 @@ public class TelemetryServiceTests(StubFixture fixture) : StubTests(fixture)
 
 public class UpdateServiceTests(StubFixture fixture) : StubTests(fixture)
 {
+    static readonly string Installer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AirosTV", "updates", "AirosTV-Setup-6.10.0.exe");
+
     [Fact]
     public async Task A_newer_version_is_downloaded_checked_and_handed_to_the_opener()
     {
@@ -90,7 +92,7 @@ public class UpdateServiceTests(StubFixture fixture) : StubTests(fixture)
             var update = new UpdateService();
             var info = await update.CheckAsync();
             var file = await update.DownloadAndLaunchAsync(info!);
-            Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AirosTV", "updates", "AirosTV-Setup-6.10.0.exe"), file);
+            Assert.Equal(Installer, file);
             Assert.Equal(file, (await StubFixture.Eventually(() => File.Exists(script + ".txt") ? File.ReadAllText(script + ".txt") : null)).Trim());
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
@@ -110,7 +112,7 @@ public class UpdateServiceTests(StubFixture fixture) : StubTests(fixture)
         var info = (await update.CheckAsync())!;
         info.sha256 = new string('0', 64);
         await Assert.ThrowsAsync<InvalidDataException>(() => update.DownloadAndLaunchAsync(info));
-        Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AirosTV", "updates", "AirosTV-Setup-6.10.0.exe")));
+        Assert.False(File.Exists(Installer));
     }
 
     [Fact]
