@@ -46,7 +46,7 @@ namespace PrileRo.Services
             // failed save only costs a repeat lookup next session.
             resolved[cacheKey]=url ?? ""; Save(); return url;
         }
-        private async Task FindReady(){
+        private async Task EnsureReady(){
             // Double-checked start: the first check skips the gate once loaded, and the second
             // inside the gate stops a waiting caller from loading the lists twice.
             if(ready) return; await initGate.WaitAsync();
@@ -62,7 +62,7 @@ namespace PrileRo.Services
             } finally { initGate.Release(); }
         }
         private async Task<string?> FindIptvOrg(string key,string country){
-            await FindReady(); var keys=NameVariants(key).Distinct(StringComparer.OrdinalIgnoreCase).ToList(); ChannelRow? best=null; int score=0;
+            await EnsureReady(); var keys=NameVariants(key).Distinct(StringComparer.OrdinalIgnoreCase).ToList(); ChannelRow? best=null; int score=0;
             // Exact name hits win outright; among channels sharing a name the one whose country
             // matches the wanted code is taken first, and the first variant that hits stops the
             // search.
