@@ -66,17 +66,17 @@ namespace PrileRo
         {
             try
             {
-                var update = new PrileRo.Services.UpdateService();
+                var update = new UpdateService();
                 var info = await update.CheckAsync();
                 if (info == null) return;
-                var result = System.Windows.MessageBox.Show(
+                var result = MessageBox.Show(
                     "Nouvelle version Tortavel's TV " + info.versionName + " disponible.\n\n" +
                     info.message + "\n\n" +
                     "Installer maintenant ?",
                     "Tortavel's TV - Mise à jour",
-                    System.Windows.MessageBoxButton.YesNo,
-                    System.Windows.MessageBoxImage.Information);
-                if (result != System.Windows.MessageBoxResult.Yes) return;
+                    MessageBoxButton.YesNo,
+                    MessageBoxImage.Information);
+                if (result != MessageBoxResult.Yes) return;
                 await update.DownloadAndLaunchAsync(info);
                 // The app only exits after the installer launch has returned without throwing. If
                 // the download fails, the catch logs it and the app keeps running.

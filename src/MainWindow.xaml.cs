@@ -165,8 +165,8 @@ namespace PrileRo
             // FormD splits accented letters into a base letter plus combining marks, so dropping
             // the NonSpacingMark characters strips the accents. For example, "Algérie" becomes
             // "ALGERIE", so one test covers both spellings.
-            var formD = value.Normalize(System.Text.NormalizationForm.FormD);
-            var sb = new System.Text.StringBuilder();
+            var formD = value.Normalize(NormalizationForm.FormD);
+            var sb = new StringBuilder();
             foreach (var ch in formD)
             {
                 var cat = System.Globalization.CharUnicodeInfo.GetUnicodeCategory(ch);
@@ -174,7 +174,7 @@ namespace PrileRo
             }
             // Recomposing to FormC keeps any character that has no decomposition in its usual
             // single form.
-            return sb.ToString().Normalize(System.Text.NormalizationForm.FormC);
+            return sb.ToString().Normalize(NormalizationForm.FormC);
         }
         internal static string Label(string name)
         {

@@ -47,7 +47,7 @@ public sealed class AssetPreloadService {
 /// </summary>
 public sealed class ImageService {
  readonly HttpClient http=new(){Timeout=TimeSpan.FromSeconds(9)};
- readonly string cacheDir=System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"PrileRo","image-cache-v6");
+ readonly string cacheDir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"PrileRo","image-cache-v6");
  readonly ConcurrentDictionary<string,BitmapImage> memory=new(StringComparer.Ordinal);readonly ConcurrentDictionary<string,Task<BitmapImage?>> inflight=new(StringComparer.Ordinal);readonly SemaphoreSlim downloads=new(6,6);
  public ImageService(){Directory.CreateDirectory(cacheDir);http.DefaultRequestHeaders.UserAgent.ParseAdd("PrileRo/6.0 Windows");}
  static string Hash(string s)=>Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(s)));
@@ -62,7 +62,7 @@ public sealed class ImageService {
  /// gate because another download may have finished while waiting. The inflight entry is removed
  /// however the load ends, so a failed key can be retried.
  /// </summary>
- async Task<BitmapImage?> Load(string url,int decodeWidth,string key){try{var file=System.IO.Path.Combine(cacheDir,Hash(url)+".img");if(!File.Exists(file)|| new FileInfo(file).Length<64){await downloads.WaitAsync();try{if(!File.Exists(file)||new FileInfo(file).Length<64){using var r=await http.GetAsync(url,HttpCompletionOption.ResponseHeadersRead);r.EnsureSuccessStatusCode();using var input=await r.Content.ReadAsStreamAsync();using var output=File.Create(file);await input.CopyToAsync(output);}}finally{downloads.Release();}}using var fs=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.ReadWrite);var bi=new BitmapImage();bi.BeginInit();bi.CacheOption=BitmapCacheOption.OnLoad;bi.DecodePixelWidth=decodeWidth;bi.StreamSource=fs;bi.EndInit();bi.Freeze();memory[key]=bi;return bi;}catch{return null;}finally{inflight.TryRemove(key,out _);}}
+ async Task<BitmapImage?> Load(string url,int decodeWidth,string key){try{var file=Path.Combine(cacheDir,Hash(url)+".img");if(!File.Exists(file)|| new FileInfo(file).Length<64){await downloads.WaitAsync();try{if(!File.Exists(file)||new FileInfo(file).Length<64){using var r=await http.GetAsync(url,HttpCompletionOption.ResponseHeadersRead);r.EnsureSuccessStatusCode();using var input=await r.Content.ReadAsStreamAsync();using var output=File.Create(file);await input.CopyToAsync(output);}}finally{downloads.Release();}}using var fs=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.ReadWrite);var bi=new BitmapImage();bi.BeginInit();bi.CacheOption=BitmapCacheOption.OnLoad;bi.DecodePixelWidth=decodeWidth;bi.StreamSource=fs;bi.EndInit();bi.Freeze();memory[key]=bi;return bi;}catch{return null;}finally{inflight.TryRemove(key,out _);}}
 }
 public sealed class SportsArtworkService {
  readonly HttpClient http=new(){Timeout=TimeSpan.FromSeconds(7)};readonly string cacheFile=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"PrileRo","sports-artwork-v6.json");Dictionary<string,string> cache=new(StringComparer.OrdinalIgnoreCase);
