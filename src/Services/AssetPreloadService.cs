@@ -21,7 +21,7 @@ public sealed class AssetPreloadService {
   // holds an empty string.
   var tvItems=live.Where(x=>!sportsCategoryIds.Contains(x.CategoryId??"")).ToList();
   // Team names are deduplicated ignoring case, so "Arsenal" and "ARSENAL" cost one lookup.
-  var teamNames=live.Where(x=>sportsCategoryIds.Contains(x.CategoryId??"")).ToList().SelectMany(SplitTeams).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+  var teamNames=live.Where(x=>sportsCategoryIds.Contains(x.CategoryId??"")).SelectMany(SplitTeams).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
   int total=tvItems.Count+teamNames.Count,done=0;
   // Capacity is capped at 20000 only to bound the initial allocation; the list still grows past
   // it.

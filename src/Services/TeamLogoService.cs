@@ -72,8 +72,7 @@ public sealed class TeamLogoService
     {
         try
         {
-            var ext = ".png";
-            var file = Path.Combine(root, SafeFile(key) + ext);
+            var file = Path.Combine(root, SafeFile(key) + ".png");
             // Files of 64 bytes or less are treated as failed downloads and fetched again.
             if (File.Exists(file) && new FileInfo(file).Length > 64) return file;
             using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
